@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Serialization;
 using System.Security;
@@ -355,6 +356,16 @@ namespace Agilent.B1500.Transport.ServiceInterface
                 // The stream gets the same lease as its storage, so a remote reader must keep
                 // calling within the renew window.
                 return Lifetime.Initialize(base.InitializeLifetimeService() as ILease);
+            }
+            #endregion
+            #region MemoryStream members override
+            /// <summary>
+            /// The buffer is marked [In, Out], so that remoting copies the bytes read back to a
+            /// remote caller; the host's MemoryStream.Read does not mark it.
+            /// </summary>
+            public override int Read([In, Out] byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, count);
             }
             #endregion
         }
