@@ -400,7 +400,15 @@ namespace Agilent.B1500.Transport.ServiceInterface
                 // Only the bytes from the current position to the end are kept, so a stream that
                 // has been partly read gives a shorter package.
                 storage = new byte[stream.Length - stream.Position];
-                stream.Read(storage, 0, storage.Length);
+                // Read may give fewer bytes than asked for, so it is called until the array is
+                // full or the stream ends.
+                for (int offset = 0; offset < storage.Length; )
+                {
+                    int nread = stream.Read(storage, offset, storage.Length - offset);
+                    if (nread <= 0)
+                        break;
+                    offset += nread;
+                }
             }
 
             protected override void Dispose(bool disposing)

@@ -52,6 +52,21 @@ namespace Agilent.B1500.Transport.ServiceInterface.Tests
                 data[i] = (byte)(i % 251 + 1);
             return data;
         }
+
+        /// <summary>
+        /// A stream whose Read gives at most 7 bytes at a time, as a network or remote stream may.
+        /// </summary>
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 7));
+            }
+        }
         #endregion
         #region From a file
         [Fact]
@@ -85,6 +100,10 @@ namespace Agilent.B1500.Transport.ServiceInterface.Tests
                 Assert.Equal(Tail(data, 40), ReadImage(package));
             }
             Assert.Throws<PackageNotFoundException>(() => new PackageTransporter(new MemoryStream()));
+            using (PackageTransporter package = new PackageTransporter(new TrickleStream(data)))
+            {
+                Assert.Equal(data, ReadImage(package));
+            }
         }
 
         [Fact]
