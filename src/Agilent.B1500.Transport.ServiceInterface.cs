@@ -537,9 +537,7 @@ namespace Agilent.B1500.Transport.ServiceInterface
 
         public PackageTransporter(AutoFileStream stream)
         {
-            // The cast forces a reference comparison, so any overloaded == on the type is not
-            // used.
-            if ((object)stream == null)
+            if (stream == null)
                 throw new ArgumentNullException();
             storage = AllocateStorage(stream);
         }
